@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+
+namespace CNCFont
+{
+    [Serializable]
+    public class PerpendicularSegment
+    {
+        private Segment _segment;
+        public Segment Segment
+        {
+            get { return _segment; }
+        }
+        
+        private Segment _sourceSegment;
+        public Segment SourceSegment
+        {
+            get { return _sourceSegment; }
+        }
+        
+        /// <summary>
+        /// Builds a 5-unit normal, rotated 90° counterclockwise, starting at the source segment's
+        /// midpoint.
+        /// </summary>
+        public PerpendicularSegment(Segment sourceSegment)
+        {
+            var p0 = sourceSegment.Begin;
+            var v_01 = sourceSegment.End - p0;
+            var v_ort_01 = new Vector2(-v_01.y, v_01.x);
+            v_ort_01.Normalize();
+            v_ort_01 = 5f * v_ort_01;
+            
+            var mid = p0 + 0.5f * v_01;
+            
+            _segment = new Segment(mid, mid + v_ort_01);
+            _sourceSegment = sourceSegment;
+        }
+
+		public void FindPerpendicularIntersectionWith(List<Segment> inputSegments, List<Vector2> intersections)
+		{
+			intersections.Clear();
+
+			// Stretched 100 times to 500 units, extending from the midpoint on one side only.
+			var newSegm = new Segment(_segment.Begin, _segment.Begin + 100f * (_segment.End - _segment.Begin));
+			
+			foreach (var sourceSegment in inputSegments)
+			{
+				// Reference comparison skips the segment this normal was built from.
+				if ((object)sourceSegment == _sourceSegment)
+					continue;
+			
+				Vector2 v_ist = new Vector2();
+				if (newSegm.Intersection(sourceSegment, out v_ist))
+				{
+					intersections.Add(v_ist);
+				}
+			}
+		}
+    }
+}
