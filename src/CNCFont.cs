@@ -475,12 +475,16 @@ namespace CNCFont
             List<PathPoint> prevPts = new List<PathPoint>();
             pt = points[_startPathPointId];
             points.Remove(_startPathPointId);
+            PathPointConnection takenConnection = null;
 
             while (points.Count >= 0)
             {
                 float avgPrevPtsDist = getAvgPointsDist(prevPts);
 
                 PathPointConnection ppc = getConnection(pt.Id);
+                // The other half of the two-way connection last crossed is not taken back.
+                if (ppc != null && takenConnection != null && ppc.FromId == takenConnection.ToId && ppc.ToId == takenConnection.FromId)
+                    ppc = null;
                 if (ppc != null)
                 {
                     PathPoint notVisited = _pathPoints[ppc.FromId];
@@ -506,6 +510,7 @@ namespace CNCFont
                         pt = connection;
 
                         points.Remove(connection.Id);
+                        takenConnection = ppc;
                         if (pt.Id == _endPathPointId)
                             return;
                         continue;
@@ -672,7 +677,7 @@ namespace CNCFont
 
             }
 
-            if (distToCheck <= radius)
+            if (distToCheck <= radius * radius)
                 return closestId;
             return -1;
         }

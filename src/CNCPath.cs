@@ -86,19 +86,19 @@ namespace CNCFont
 		public float OutMaterialHeight
 		{
 			get { return _outMaterialHeight; }
-			set { _outMaterialHeight = value; }
+			set { _outMaterialHeight = value; _recreateVectors = true; }
 		}
 
 		public float TopLeftX
 		{
 			get { return _topLeftX; }
-			set { _topLeftX = value; }
+			set { _topLeftX = value; _recreateVectors = true; }
 		} 
 
 		public float TopLeftY
 		{
 			get { return _topLeftY; }
-			set { _topLeftY = value; }
+			set { _topLeftY = value; _recreateVectors = true; }
 		} 
 
 		#endregion
@@ -121,6 +121,7 @@ namespace CNCFont
 		{
 			_points.Clear();
 			_lastDir = new Vector3();
+			_recreateVectors = true;
 		}
 
 
@@ -173,6 +174,7 @@ namespace CNCFont
 				return;
 			
 			_points.RemoveAt(_points.Count-1);
+			_recreateVectors = true;
 		}
 
 		public void Save(string filename)
@@ -187,6 +189,11 @@ namespace CNCFont
 			
 			using (var sr = new StreamWriter(filename))
 			{
+				for (int i = 0; i < _points.Count; i++)
+				{
+					var point = getOutPoint(_points[i], topLeft, height);
+					writePoint(sr, i, getPointString(_points[i].MoveType, new Vector3(point.x, point.y, _points[i].Destination.z), nfi));
+				}
 			}
 		}
 
