@@ -13,15 +13,16 @@ namespace CNCFont.Tests
 		public void BuildsAPathByHandAndPlotsIt()
 		{
 			var path = new CNCPath();
-			path.OutMaterialHeight = 100f;
-			path.TopLeftX = 5f;
-			path.TopLeftY = 5f;
 			path.AddPoint(new Vector2(0, 0), CNCMoveType.MoveNormal);
 			path.AddPoint(new Vector2(0, 10), CNCMoveType.MoveNormal);
 			path.AddSafePoint(new Vector2(0, 10));
 			path.AddPoint(new Vector2(10, 10), CNCMoveType.MoveNormal);
-
 			Assert.Equal(new[] { 45f, 45f, 90f, 90f, 45f }, path.Points.Select(m => m.Destination.z));
+			Assert.Equal(130f, path.GetVectors()[0].y);
+
+			path.OutMaterialHeight = 100f;
+			path.TopLeftX = 5f;
+			path.TopLeftY = 5f;
 			var vectors = path.GetVectors();
 			Assert.Equal(6, vectors.Count);
 			Assert.Equal(new HPGLVector(5f, 105f, false), vectors[0]);
@@ -41,6 +42,7 @@ namespace CNCFont.Tests
 			var last = path.Points.Last().Destination;
 			Assert.Equal(25f, last.x);
 			Assert.Equal(CNCMoveType.MoveSafe, path.Points[4].MoveType);
+			Assert.Equal(path.Points.Count + 1, path.GetVectors().Count);
 
 			path.Clear();
 			Assert.Empty(path.Points);
