@@ -65,10 +65,11 @@ namespace CNCFont
                 keyvalpair.Value.SaveAllInfo = saveAllInfo;
             }
 
-            System.IO.Stream stream = File.Open(dir + font.FontName + _fileExt, FileMode.Create);
-            BinaryFormatter bformatter = new BinaryFormatter();
-            bformatter.Serialize(stream, font);
-            stream.Close();
+            using (System.IO.Stream stream = File.Open(dir + font.FontName + _fileExt, FileMode.Create))
+            {
+                BinaryFormatter bformatter = new BinaryFormatter();
+                bformatter.Serialize(stream, font);
+            }
         }
 
         public static CNCFont LoadFromFile(string dir, string fontName, bool loadAllInfo)
@@ -93,10 +94,11 @@ namespace CNCFont
                 return null;
 
             CNCFont font = null;
-            System.IO.Stream stream = File.Open(fullpath, FileMode.Open);
-            BinaryFormatter bformatter = new BinaryFormatter();
-            font = (CNCFont)bformatter.Deserialize(stream);
-            stream.Close();
+            using (System.IO.Stream stream = File.Open(fullpath, FileMode.Open))
+            {
+                BinaryFormatter bformatter = new BinaryFormatter();
+                font = (CNCFont)bformatter.Deserialize(stream);
+            }
 
             foreach (CNCLetter letter in font.Letters)
             {
@@ -137,7 +139,7 @@ namespace CNCFont
                 if (_elements.TryGetValue(cs, out cncLetter))
                 {
                     CNCPath path = cncLetter.LetterCNCPath;
-                    if (path != null)
+                    if (path != null && path.Points.Count > 0)
                     {
                         pos.x += curWidth;
                         cncPath.AddPath(path, pos, out curWidth);    //get curWidth from method and use that to move next letter
@@ -230,8 +232,8 @@ namespace CNCFont
             gp.AddString(letter, new System.Drawing.FontFamily(fontname), 0, 800f, new System.Drawing.Point(0, -100), System.Drawing.StringFormat.GenericDefault);
 
             _bounds = gp.GetBounds();
-            byte[] types = gp.PathTypes;
-            System.Drawing.PointF[] pathPoints = gp.PathPoints;
+            byte[] types = gp.PointCount > 0 ? gp.PathTypes : new byte[0];
+            System.Drawing.PointF[] pathPoints = gp.PointCount > 0 ? gp.PathPoints : new System.Drawing.PointF[0];
             byte[] secondaryType_PathTypesInputOutput = new byte[2] { 0x03, 0x01 };
             int pointindex = -1;
 
@@ -380,6 +382,9 @@ namespace CNCFont
 
         public void FilterPath()
         {
+            if (_pathPoints.Count == 0)
+                return;
+
             if (_curMedian < 0f || _curDeviation < 0f)
             {
                 //computes mean and standard deviation

@@ -156,7 +156,7 @@ namespace CNCFont
 				// previous segment, so nothing is dropped.
 				if (_lastDir.LengthSquared > float.Epsilon && optimize)
 				{
-					if ((1f - Math.Abs(_lastDir.Dot(dir))) <= angleConstrain)
+					if ((1f - _lastDir.Dot(dir)) <= angleConstrain)
 					{
 						// skip this point
 						RemoveLastPoint();
@@ -205,6 +205,7 @@ namespace CNCFont
 		{
 			// When the cache is dirty it is cleared and rebuilt; otherwise the cached list is
 			// returned as is. An empty path yields an empty list.
+			if (_vectors == null) { _vectors = new List<HPGLVector>(); }
 			if (_recreateVectors) { _vectors.Clear(); }
 			
 			if (_points == null || _points.Count == 0)
@@ -223,7 +224,7 @@ namespace CNCFont
 			
 			_vectors.Add(point);
 
-			for (int i =0;i<_points.Count;i++)
+			for (int i =1;i<_points.Count;i++)
 			{
 				point = getOutPoint(_points[i], topLeft, height);
 				_vectors.Add(point);

@@ -55,6 +55,7 @@ namespace CNCFont.Tests
 			Assert.Equal("T", compactLetter.Letter);
 			Assert.Equal(letter.LetterCNCPath.Points, compactLetter.LetterCNCPath.Points);
 			Assert.Empty(compactLetter.PathPoints);
+			Assert.Equal(letter.LetterCNCPath.GetVectors(), compactLetter.LetterCNCPath.GetVectors());
 			var fullLetter = Assert.Single(full.Letters);
 			Assert.Equal(letter.LetterCNCPath.Points, fullLetter.LetterCNCPath.Points);
 			Assert.Equal(ids, fullLetter.PathPoints.Keys.ToList());
@@ -78,10 +79,11 @@ namespace CNCFont.Tests
 		{
 			var font = new CNCFont("Test");
 			font.AddLetter("T", generated("T"));
+			font.AddLetter(" ", generated(" "));
 			var one = font.GetPath("T", 130f, 10f, 20f);
-			var two = font.GetPath("T?T", 130f, 10f, 20f);
+			var two = font.GetPath("T? T", 130f, 10f, 20f);
 
-			Assert.Equal(font.GetPath("TT", 130f, 10f, 20f).Count, two.Count);
+			Assert.Equal(font.GetPath("TT", 130f, 10f, 20f), two);
 			Assert.Equal(10f, two.Min(v => v.x), 3);
 			Assert.Equal(20f, two.Min(v => v.y), 3);
 			Assert.Equal(150f, two.Max(v => v.y), 3);

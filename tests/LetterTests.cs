@@ -4,6 +4,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
 
+// Letters number their points from one shared counter, so tests that trace letters run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CNCFont.Tests
 {
 	public class LetterTests
@@ -37,6 +40,9 @@ namespace CNCFont.Tests
 			var visible = visiblePoints(letter);
 			Assert.NotEmpty(visible);
 			Assert.True(visible.Count < letter.PathPoints.Count);
+
+			var space = new CNCLetter(" ", FontName);
+			Assert.Empty(space.PathPoints);
 		}
 
 		[Fact]

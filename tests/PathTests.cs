@@ -24,14 +24,14 @@ namespace CNCFont.Tests
 			path.TopLeftX = 5f;
 			path.TopLeftY = 5f;
 			var vectors = path.GetVectors();
-			Assert.Equal(6, vectors.Count);
+			Assert.Equal(5, vectors.Count);
 			Assert.Equal(new HPGLVector(5f, 105f, false), vectors[0]);
-			Assert.Equal(new HPGLVector(5f, 105f, false), vectors[1]);
-			Assert.Equal(new HPGLVector(105f, 5f, true), vectors[4]);
-			Assert.Equal(new HPGLVector(105f, 5f, false), vectors[5]);
+			Assert.Equal(new HPGLVector(5f, 5f, false), vectors[1]);
+			Assert.Equal(new HPGLVector(105f, 5f, true), vectors[3]);
+			Assert.Equal(new HPGLVector(105f, 5f, false), vectors[4]);
 
 			path.RemoveLastPoint();
-			Assert.Equal(5, path.GetVectors().Count);
+			Assert.Equal(4, path.GetVectors().Count);
 
 			var other = new CNCPath();
 			other.AddPoint(new Vector2(0, 0), CNCMoveType.MoveNormal);
@@ -42,7 +42,7 @@ namespace CNCFont.Tests
 			var last = path.Points.Last().Destination;
 			Assert.Equal(25f, last.x);
 			Assert.Equal(CNCMoveType.MoveSafe, path.Points[4].MoveType);
-			Assert.Equal(path.Points.Count + 1, path.GetVectors().Count);
+			Assert.Equal(path.Points.Count, path.GetVectors().Count);
 
 			path.Clear();
 			Assert.Empty(path.Points);
@@ -60,6 +60,9 @@ namespace CNCFont.Tests
 
 			path.AddPoint(new Vector2(3, 8), CNCMoveType.MoveNormal, false);
 			Assert.Equal(5, path.Points.Count);
+
+			path.AddPoint(new Vector2(3, 2), CNCMoveType.MoveNormal);
+			Assert.Equal(new[] { 0f, 0f, 0f, 5f, 8f, 2f }, path.Points.Select(m => m.Destination.y));
 		}
 
 		[Fact]
@@ -97,8 +100,8 @@ namespace CNCFont.Tests
 					var match = Regex.Match(lines[i], @"^N(\d+)(G0\d)?X([-\d.]+)Y([-\d.]+)Z([-\d.]+)$");
 					Assert.True(match.Success, lines[i]);
 					Assert.Equal(i.ToString(), match.Groups[1].Value);
-					Assert.Equal(vectors[i + 1].x, float.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture), 3);
-					Assert.Equal(vectors[i + 1].y, float.Parse(match.Groups[4].Value, CultureInfo.InvariantCulture), 3);
+					Assert.Equal(vectors[i].x, float.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture), 3);
+					Assert.Equal(vectors[i].y, float.Parse(match.Groups[4].Value, CultureInfo.InvariantCulture), 3);
 					Assert.Equal(path.Points[i].Destination.z, float.Parse(match.Groups[5].Value, CultureInfo.InvariantCulture), 3);
 				}
 				Assert.StartsWith("N0G01", lines[0]);
