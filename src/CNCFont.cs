@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.Drawing.Drawing2D;
 using System.Runtime.Serialization.Formatters.Binary;
 
 namespace CNCFont
@@ -229,44 +230,43 @@ namespace CNCFont
             _letter = letter;
 
             System.Drawing.Drawing2D.GraphicsPath gp = new System.Drawing.Drawing2D.GraphicsPath();
-            gp.AddString(letter, new System.Drawing.FontFamily(fontname), 0, 800f, new System.Drawing.Point(0, -100), System.Drawing.StringFormat.GenericDefault);
+            gp.AddString(letter, new System.Drawing.FontFamily(fontname), (int)System.Drawing.FontStyle.Regular, 800f, new System.Drawing.Point(0, -100), System.Drawing.StringFormat.GenericDefault);
 
             _bounds = gp.GetBounds();
             byte[] types = gp.PointCount > 0 ? gp.PathTypes : new byte[0];
             System.Drawing.PointF[] pathPoints = gp.PointCount > 0 ? gp.PathPoints : new System.Drawing.PointF[0];
-            byte[] secondaryType_PathTypesInputOutput = new byte[2] { 0x03, 0x01 };
-            int pointindex = -1;
+            int figureStart = -1;
 
-            int x = 0;
+            int bezierPointCount = 0;
 
             for (int i = 0; i < pathPoints.Length; i++)
             {
-                if (pointindex < 0)
+                if (figureStart < 0)
                 {
-                    pointindex = i;
+                    figureStart = i;
                 }
                 byte ptype = types[i];
-                bool ending = (ptype & 0x80) > 0;
+                bool ending = (ptype & (byte)PathPointType.CloseSubpath) > 0;
                 if (ending)
-                    ptype = (byte)(ptype & (0xFF ^ 0x80));
+                    ptype = (byte)(ptype & (0xFF ^ (byte)PathPointType.CloseSubpath));
 
-                ptype = (byte)(ptype & (0xFF ^ 0x20));
+                ptype = (byte)(ptype & (0xFF ^ (byte)PathPointType.PathMarker));
 
-                if (ptype == secondaryType_PathTypesInputOutput[0])  //bezier points come in 3's? 0x03
+                if (ptype == (byte)PathPointType.Bezier3)  //bezier points come in 3's
                 {
-                    x++;
-                    if (x == 3)
+                    bezierPointCount++;
+                    if (bezierPointCount == 3)
                     {
                         addBezierSegment(new Vector2(pathPoints[i - 3].X, pathPoints[i - 3].Y),
                                          new Vector2(pathPoints[i - 2].X, pathPoints[i - 2].Y),
                                          new Vector2(pathPoints[i - 1].X, pathPoints[i - 1].Y),
                                          new Vector2(pathPoints[i].X, pathPoints[i].Y));
-                        x = 0;
+                        bezierPointCount = 0;
                     }
                 }
-                else if (ptype == secondaryType_PathTypesInputOutput[1])
+                else if (ptype == (byte)PathPointType.Line)
                 {
-                    x = 0;
+                    bezierPointCount = 0;
                     if (i > 0)
                         addSegment(new Vector2(pathPoints[i - 1].X, pathPoints[i - 1].Y),
                                    new Vector2(pathPoints[i].X, pathPoints[i].Y));
@@ -275,8 +275,8 @@ namespace CNCFont
                 if (ending)
                 {
                     addSegment(new Vector2(pathPoints[i].X, pathPoints[i].Y),
-                               new Vector2(pathPoints[pointindex].X, pathPoints[pointindex].Y));
-                    pointindex = -1;
+                               new Vector2(pathPoints[figureStart].X, pathPoints[figureStart].Y));
+                    figureStart = -1;
                 }
             }
 
