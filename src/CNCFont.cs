@@ -319,15 +319,15 @@ namespace CNCFont
         private void addSegment(Vector2 begin, Vector2 end)
         {
             Vector2 diff = end - begin;
-            float submandis = diff.Length;
+            float length = diff.Length;
 
-            if (submandis <= _maxSegmentLen)
+            if (length <= _maxSegmentLen)
             {
                 _segments.Add(new Segment(begin, end));
                 return;
             }
 
-            int subDivideTimes = (int)Math.Ceiling(submandis / _maxSegmentLen);
+            int subDivideTimes = (int)Math.Ceiling(length / _maxSegmentLen);
 
             float distSoFar = 0f;
             diff.Normalize();
@@ -335,7 +335,7 @@ namespace CNCFont
             Vector2 curEnd;
             for (int i = 0; i < subDivideTimes; i++)
             {
-                float distToTravel = Math.Min(_maxSegmentLen, (submandis - distSoFar));
+                float distToTravel = Math.Min(_maxSegmentLen, (length - distSoFar));
                 curEnd = curBegin + (distToTravel * diff);
                 _segments.Add(new Segment(curBegin, curEnd));
                 curBegin = curEnd;
@@ -492,29 +492,29 @@ namespace CNCFont
                     ppc = null;
                 if (ppc != null)
                 {
-                    PathPoint notVisited = _pathPoints[ppc.FromId];
-                    PathPoint connection = _pathPoints[ppc.ToId];
-                    if (notVisited.Visible && connection.Visible)
+                    PathPoint fromPoint = _pathPoints[ppc.FromId];
+                    PathPoint toPoint = _pathPoints[ppc.ToId];
+                    if (fromPoint.Visible && toPoint.Visible)
                     {
                         if (ppc.ConnectionType == PathPointConnectionType.Normal)
                         {
-                            _cncPath.AddPoint(notVisited.Point, CNCMoveType.MoveNormal);
-                            _cncPath.AddPoint(connection.Point, CNCMoveType.MoveNormal);
+                            _cncPath.AddPoint(fromPoint.Point, CNCMoveType.MoveNormal);
+                            _cncPath.AddPoint(toPoint.Point, CNCMoveType.MoveNormal);
                         }
                         else if (ppc.ConnectionType == PathPointConnectionType.Safe)
                         {
-                            _cncPath.AddSafePoint(notVisited.Point);
-                            _cncPath.AddPoint(connection.Point, CNCMoveType.MoveNormal);
+                            _cncPath.AddSafePoint(fromPoint.Point);
+                            _cncPath.AddPoint(toPoint.Point, CNCMoveType.MoveNormal);
                         }
                         else if (ppc.ConnectionType == PathPointConnectionType.Interpolation)
                         {
                             addInterpolationPath((PathPointInterpolationConnection)ppc, points, avgPrevPtsDist);
                         }
 
-                        prev = notVisited;
-                        pt = connection;
+                        prev = fromPoint;
+                        pt = toPoint;
 
-                        points.Remove(connection.Id);
+                        points.Remove(toPoint.Id);
                         takenConnection = ppc;
                         if (pt.Id == _endPathPointId)
                             return;
@@ -533,11 +533,11 @@ namespace CNCFont
 
                 Vector2 dist = next.Point - pt.Point;
 
-                float submandis = dist.Length;
+                float distLength = dist.Length;
 
                 bool addPoint = true;
 
-                if (avgPrevPtsDist > 0f && submandis > avgPrevPtsDist * 3f)
+                if (avgPrevPtsDist > 0f && distLength > avgPrevPtsDist * 3f)
                 {
                     int newPathPt = getNearestTo(points, next, nearestPtId);
                     if (newPathPt >= 0)

@@ -277,7 +277,7 @@ namespace CNCFont
 		private void findBounds(out Vector3 topLeft, out float height)
 		{
 			topLeft = new Vector3(float.MaxValue, float.MinValue, 0);
-			var backRight = new Vector2(float.MinValue, float.MaxValue);
+			var bottomRight = new Vector2(float.MinValue, float.MaxValue);
 			for (int i = 0; i < _points.Count; i++)
 			{
 				if (_points[i].Destination.x < topLeft.x)
@@ -286,15 +286,15 @@ namespace CNCFont
 				if (_points[i].Destination.y > topLeft.y)
 					topLeft.y = _points[i].Destination.y;
 				
-				if (_points[i].Destination.x > backRight.x)
-					backRight.x = _points[i].Destination.x;
+				if (_points[i].Destination.x > bottomRight.x)
+					bottomRight.x = _points[i].Destination.x;
 				
-				if (_points[i].Destination.y < backRight.y)
-					backRight.y = _points[i].Destination.y;
+				if (_points[i].Destination.y < bottomRight.y)
+					bottomRight.y = _points[i].Destination.y;
 				
 			}
 			
-			height = topLeft.y - backRight.y;
+			height = topLeft.y - bottomRight.y;
 		}
 
 		#endregion

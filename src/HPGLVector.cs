@@ -12,11 +12,11 @@ namespace CNCFont
 		public float y;
 		public bool up;
 		
-		public HPGLVector(float __x, float __y, bool __up)
+		public HPGLVector(float x, float y, bool up)
 		{
-			x = __x;
-			y = __y;
-			up = __up;
+			this.x = x;
+			this.y = y;
+			this.up = up;
 		}
 	}
 	

@@ -25,14 +25,14 @@ namespace CNCFont
         public PerpendicularSegment(Segment sourceSegment)
         {
             var p0 = sourceSegment.Begin;
-            var v_01 = sourceSegment.End - p0;
-            var v_ort_01 = new Vector2(-v_01.y, v_01.x);
-            v_ort_01.Normalize();
-            v_ort_01 = 5f * v_ort_01;
+            var direction = sourceSegment.End - p0;
+            var normal = new Vector2(-direction.y, direction.x);
+            normal.Normalize();
+            normal = 5f * normal;
             
-            var mid = p0 + 0.5f * v_01;
+            var mid = p0 + 0.5f * direction;
             
-            _segment = new Segment(mid, mid + v_ort_01);
+            _segment = new Segment(mid, mid + normal);
             _sourceSegment = sourceSegment;
         }
 
@@ -49,10 +49,10 @@ namespace CNCFont
 				if ((object)sourceSegment == _sourceSegment)
 					continue;
 			
-				Vector2 v_ist = new Vector2();
-				if (newSegm.Intersection(sourceSegment, out v_ist))
+				Vector2 intersection = new Vector2();
+				if (newSegm.Intersection(sourceSegment, out intersection))
 				{
-					intersections.Add(v_ist);
+					intersections.Add(intersection);
 				}
 			}
 		}
