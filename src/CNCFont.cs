@@ -134,8 +134,7 @@ namespace CNCFont
 
             for (int i = 0; i < inputText.Length; i++)
             {
-                char c = inputText[i];
-                string cs = c.ToString();
+                string cs = inputText[i].ToString();
                 CNCLetter cncLetter = null;
                 if (_elements.TryGetValue(cs, out cncLetter))
                 {

@@ -337,9 +337,7 @@ namespace CNCFont
 				
 				foreach (var cncMove in other.Points)
 				{
-					var x = cncMove.Destination.x + offset.x;
-					
-					AddPoint(new Vector2(x, cncMove.Destination.y + offset.y), cncMove.MoveType, false);
+					AddPoint(new Vector2(cncMove.Destination.x + offset.x, cncMove.Destination.y + offset.y), cncMove.MoveType, false);
 
 					rightPointX = Math.Max(cncMove.Destination.x, rightPointX);
 				}

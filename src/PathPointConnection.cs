@@ -93,9 +93,9 @@ namespace CNCFont
 			{
 				// Six times the change in unit direction at each inner point; this forms the right
 				// side of the system for second derivatives.
-				D[i] = (p[(i + 2)] - p[(i + 1)]) * (1f / L[(i + 1)]) - (p[(i + 1)] - p[i]) * (1f / L[i]);
+				D[i] = (p[i + 2] - p[i + 1]) * (1f / L[i + 1]) - (p[i + 1] - p[i]) * (1f / L[i]);
 				D[i] *= 6f;
-				dia[i] = 2 * (L[i] + L[(i + 1)]);
+				dia[i] = 2 * (L[i] + L[i + 1]);
 				sub_dia[i] = L[i];
 				sup_dia[i] = L[i];
 			}
@@ -109,7 +109,7 @@ namespace CNCFont
 				var delta_t = L[i] / _k;
 				var a3 = (sigma[i + 1] - sigma[i]) * (1f / (6 * L[i]));
 				var a2 = sigma[i] * 0.5f;
-				var a1 = (p[(i + 1)] - p[i]) * (1f / L[i]) - (sigma[i + 1] + sigma[i] * 2) * L[i] * (1f / 6f);
+				var a1 = (p[i + 1] - p[i]) * (1f / L[i]) - (sigma[i + 1] + sigma[i] * 2) * L[i] * (1f / 6f);
 				var a0 = p[i];
 				for (int j = 0; j <= _k; j++)
 				{
@@ -148,9 +148,9 @@ namespace CNCFont
 			h[0] = y[0];
 			for (int i = 1; i < n; i++)
 				h[i] = y[i] - h[i - 1] * z[i];
-			f[n - 1 + 1] = h[n - 1] * (1f / alpha[n - 1]);
+			f[n] = h[n - 1] * (1f / alpha[n - 1]);
 			for (int i = n - 2; i >= 0; i--)
-				f[i + 1] = (h[i] - f[i + 1 + 1] * c[i + 1]) * (1f / alpha[i]);
+				f[i + 1] = (h[i] - f[i + 2] * c[i + 1]) * (1f / alpha[i]);
 			return f;
 		}
 	}

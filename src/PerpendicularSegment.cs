@@ -46,10 +46,10 @@ namespace CNCFont
 			foreach (var sourceSegment in inputSegments)
 			{
 				// Reference comparison skips the segment this normal was built from.
-				if ((object)sourceSegment == _sourceSegment)
+				if (sourceSegment == _sourceSegment)
 					continue;
 			
-				Vector2 intersection = new Vector2();
+				Vector2 intersection;
 				if (newSegm.Intersection(sourceSegment, out intersection))
 				{
 					intersections.Add(intersection);
